@@ -72,6 +72,8 @@ public class WaitEntry
     public string LobbyName = "";
 }
 
+public enum WaitState { Waiting, LobbyGone, FriendLeft, JoinNow }
+
 public static class FavoritesStore
 {
     private static readonly string FilePath = Path.Combine(MelonEnvironment.UserDataDirectory, "FusionFavorites.json");
