@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelonLoader.Utils;
@@ -54,29 +55,34 @@ sealed class World
 
     public string UserData(string player) => System.IO.Path.Combine(Dir, player);
 
-    /// <summary>A favourites file for the player, made before the host starts.</summary>
+    /// <summary>A favourites file for the player, made before the host starts; "Zed@Steam" is saved on another layer.</summary>
     public void Favorites(string player, params string[] names)
     {
         Directory.CreateDirectory(UserData(player));
-        var favorites = names.Select(n => new { Name = n, PlayerId = n.ToLowerInvariant() + "-id", NetworkLayer = Json["layer"]!.GetValue<string>() });
+        var favorites = names.Select(n => n.Split('@')).Select(n => new
+            { Name = n[0], PlayerId = n[0].ToLowerInvariant() + "-id", NetworkLayer = n.Length > 1 ? n[1] : (string?)Json["layer"] ?? "" });
         File.WriteAllText(System.IO.Path.Combine(UserData(player), "FusionFavorites.json"), JsonSerializer.Serialize(favorites));
     }
 
     public string FileOf(string player, string name) => System.IO.Path.Combine(UserData(player), name);
 
-    /// <summary>Starts the host as the player with the script on standard input.</summary>
-    public HostProcess Start(string player, string script) => new(Path, player, UserData(player), script);
+    public void Edit(Action<JsonObject> change) { change(Json); Save(); }
+
+    public JsonObject LobbyJson(string id) => Json["lobbies"]!.AsArray().Select(l => l!.AsObject()).First(l => (string)l["id"]! == id);
+
+    /// <summary>Starts the host as the player; commands go in with Send.</summary>
+    public HostProcess Start(string player) => new(Path, player, UserData(player));
 
     /// <summary>Runs the host to the end of the script and returns what it printed.</summary>
-    public string Run(string player, string script) => Start(player, script).Output();
+    public string Run(string player, string script) => Start(player).Send(script).Output();
 }
 
 sealed class HostProcess
 {
     readonly Process _process;
-    readonly Task<string> _stdout;
+    readonly StringBuilder _output = new();
 
-    public HostProcess(string world, string player, string userData, string script)
+    public HostProcess(string world, string player, string userData)
     {
         var info = new ProcessStartInfo("dotnet")
         {
@@ -85,15 +91,40 @@ sealed class HostProcess
         foreach (var arg in new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Host.dll"), world, player, userData })
             info.ArgumentList.Add(arg);
         _process = Process.Start(info)!;
-        _stdout = _process.StandardOutput.ReadToEndAsync();
+        _process.OutputDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
+        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    public string Text { get { lock (_output) return _output.ToString(); } }
+
+    /// <summary>Commands, one a line or separated by "; ".</summary>
+    public HostProcess Send(string script)
+    {
         _process.StandardInput.Write(script.Replace("; ", "\n") + "\n");
-        _process.StandardInput.Close();
+        _process.StandardInput.Flush();
+        return this;
+    }
+
+    /// <summary>Waits until the host has printed the text (count times), and returns all it printed.</summary>
+    public string WaitFor(string text, int count = 1, int seconds = 40)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (Text.Split(text).Length - 1 < count)
+        {
+            if (DateTime.UtcNow > until || _process.HasExited) throw new TimeoutException($"no '{text}' in:\n{Text}");
+            Thread.Sleep(50);
+        }
+        return Text;
     }
 
     public string Output()
     {
-        if (!_process.WaitForExit(120_000)) { _process.Kill(true); throw new TimeoutException("the host did not quit"); }
-        return _stdout.Result + _process.StandardError.ReadToEnd();
+        _process.StandardInput.Close();
+        if (!_process.WaitForExit(120_000)) { _process.Kill(true); throw new TimeoutException("the host did not quit:\n" + Text); }
+        _process.WaitForExit();
+        return Text;
     }
 }
 
@@ -130,5 +161,38 @@ static class Mod
         try { action(); }
         finally { Console.SetOut(old); }
         return writer.ToString();
+    }
+}
+
+/// <summary>Frames of the stand-in game in this test process, with the clock moved by the test.</summary>
+static class Frames
+{
+    static float _now = 1000f;
+
+    /// <summary>Loads the world as the player, with the favourites saved, and the mod's clock moved on.</summary>
+    public static void Enter(World world, string player, params string[] favorites)
+    {
+        _ = Mod.Main;
+        LabFusion.Network.StandInWorld.Load(world.Path, player);
+        LabFusion.Network.StandInWorld.Leave();
+        world.Favorites("InProc", favorites);
+        File.Copy(world.FileOf("InProc", "FusionFavorites.json"), System.IO.Path.Combine(MelonEnvironment.UserDataDirectory, "FusionFavorites.json"), true);
+        FavoritesMod.FavoritesStore.Load();
+        Run(120f);
+    }
+
+    /// <summary>Runs frames of 0.1 s for the given time, or jumps the clock first.</summary>
+    public static string Run(float seconds, float jump = 0f)
+    {
+        return Mod.Capture(() =>
+        {
+            _now += jump;
+            for (float end = _now + seconds; _now < end; _now += 0.1f)
+            {
+                UnityEngine.Time.SetFrame(_now);
+                LabFusion.Network.StandInWorld.Update();
+                Mod.Main.OnLateUpdate();
+            }
+        });
     }
 }

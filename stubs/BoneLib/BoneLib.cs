@@ -92,7 +92,8 @@ namespace BoneLib
             Chest.position = new Vector3(0f, 1.35f, 0f);
         }
 
-        public static GameObject GetObjectInHand(Hand hand) => hand.Held;
+        /// <summary>The stand-in's hands hold nothing.</summary>
+        public static GameObject GetObjectInHand(Hand hand) => null;
 
         public static void RestHands()
         {
@@ -115,7 +116,6 @@ namespace Il2CppSLZ.Marrow
     {
         public PhysHand physHand;
         public Transform palmPositionTransform;
-        internal GameObject Held;
 
         internal static Hand Make(string name, Vector3 at)
         {
