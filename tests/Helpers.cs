@@ -91,8 +91,8 @@ sealed class HostProcess
         foreach (var arg in new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Host.dll"), world, player, userData })
             info.ArgumentList.Add(arg);
         _process = Process.Start(info)!;
-        _process.OutputDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
-        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
+        _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Append(e.Data).Append('\n'); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Append(e.Data).Append('\n'); };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
     }
@@ -192,6 +192,8 @@ static class Frames
                 UnityEngine.Time.SetFrame(_now);
                 LabFusion.Network.StandInWorld.Update();
                 Mod.Main.OnLateUpdate();
+                BoneLib.Player.LeftController.Release();
+                BoneLib.Player.RightController.Release();
             }
         });
     }
