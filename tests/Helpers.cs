@@ -167,7 +167,7 @@ static class Mod
 /// <summary>Frames of the stand-in game in this test process, with the clock moved by the test.</summary>
 static class Frames
 {
-    static float _now = 1000f;
+    static double _now = 1000;
 
     /// <summary>Loads the world as the player, with the favourites saved, and the mod's clock moved on.</summary>
     public static void Enter(World world, string player, params string[] favorites)
@@ -187,11 +187,13 @@ static class Frames
         return Mod.Capture(() =>
         {
             _now += jump;
-            for (float end = _now + seconds; _now < end; _now += 0.1f)
+            for (int frame = Math.Max(1, (int)Math.Round(seconds * 10)); frame > 0; frame--, _now += 0.1)
             {
-                UnityEngine.Time.SetFrame(_now);
+                UnityEngine.Time.SetFrame((float)_now);
                 LabFusion.Network.StandInWorld.Update();
+                UnityEngine.Microphone.Pump();
                 Mod.Main.OnLateUpdate();
+                UnityEngine.AudioSource.Pump();
                 BoneLib.Player.LeftController.Release();
                 BoneLib.Player.RightController.Release();
             }

@@ -86,7 +86,8 @@ namespace UnityEngine
         static AudioClip _clip;
         static float _startedAt;
         static long _written;
-        static readonly Queue<float> Heard = new();
+        /// <summary>What is said in the room: each sound starts when said, or after the one before.</summary>
+        static readonly List<(double start, int rate, List<float> samples)> Sounds = new();
 
         public static string[] devices => new[] { Device };
 
@@ -106,19 +107,30 @@ namespace UnityEngine
 
         public static void End(string deviceName) => _clip = null;
 
-        /// <summary>Queues a 16-bit mono WAV file to be heard, at the rate it is recorded at.</summary>
+        /// <summary>Says a 16-bit mono WAV file into the room, at the rate it was made at.</summary>
         public static void Say(string path)
         {
-            foreach (var sample in WavWriter.ReadMono16(path)) Heard.Enqueue(sample);
+            var (rate, samples) = WavWriter.ReadMono16(path);
+            var start = Math.Max(Time.unscaledTime, Sounds.Count == 0 ? 0 : Sounds[^1].start + Sounds[^1].samples.Count / (double)Sounds[^1].rate);
+            Sounds.Add((start, rate, samples));
         }
 
-        /// <summary>Records what the clock has made due since the last frame.</summary>
+        /// <summary>Records into the looping clip what the room sounds like up to now; unheard, silence.</summary>
         public static void Pump()
         {
             if (_clip == null) return;
             long due = (long)((Time.unscaledTime - _startedAt) * _clip.frequency);
             for (; _written < due; _written++)
-                _clip.Data[_written % _clip.samples] = Heard.Count > 0 ? Heard.Dequeue() : 0f;
+            {
+                double at = _startedAt + _written / (double)_clip.frequency;
+                float sample = 0f;
+                foreach (var (start, rate, samples) in Sounds)
+                {
+                    var index = (long)Math.Floor((at - start) * rate);
+                    if (index >= 0 && index < samples.Count) sample = samples[(int)index];
+                }
+                _clip.Data[_written % _clip.samples] = sample;
+            }
         }
     }
 
@@ -169,16 +181,17 @@ namespace UnityEngine
 
         public void Dispose() => _stream.Dispose();
 
-        /// <summary>The samples of a 16-bit mono PCM WAV file, as floats in [-1, 1).</summary>
-        public static List<float> ReadMono16(string path)
+        /// <summary>The rate and samples of a 16-bit mono PCM WAV file, as floats in [-1, 1).</summary>
+        public static (int rate, List<float> samples) ReadMono16(string path)
         {
             var bytes = File.ReadAllBytes(path);
             var samples = new List<float>();
-            int i = 12;
+            int rate = 0, i = 12;
             while (i + 8 <= bytes.Length)
             {
                 var id = System.Text.Encoding.ASCII.GetString(bytes, i, 4);
                 int size = BitConverter.ToInt32(bytes, i + 4);
+                if (id == "fmt ") rate = BitConverter.ToInt32(bytes, i + 12);
                 if (id == "data")
                 {
                     for (int j = i + 8; j + 1 < i + 8 + size && j + 1 < bytes.Length; j += 2)
@@ -187,7 +200,7 @@ namespace UnityEngine
                 }
                 i += 8 + size + (size & 1);
             }
-            return samples;
+            return (rate, samples);
         }
     }
 }

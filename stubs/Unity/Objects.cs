@@ -13,12 +13,10 @@ namespace UnityEngine
     {
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
-        internal bool destroyed;
 
         public static void Destroy(Object obj)
         {
             if (obj == null) return;
-            obj.destroyed = true;
             if (obj is GameObject go) GameObject.All.Remove(go);
         }
 
