@@ -17,9 +17,8 @@ public sealed class CallRulesTests : IDisposable
     public CallRulesTests()
     {
         Frames.Enter(_world, "Alice", "Bob");
-        var ports = _world.Json["players"]!.AsArray().ToDictionary(p => (string)p!["name"]!, p => (int)p!["port"]!);
-        _alicePort = ports["Alice"];
-        _bob = new UdpClient(new IPEndPoint(IPAddress.Loopback, ports["Bob"]));
+        _alicePort = _world.Port("Alice");
+        _bob = new UdpClient(new IPEndPoint(IPAddress.Loopback, _world.Port("Bob")));
     }
 
     public void Dispose()

@@ -53,6 +53,8 @@ sealed class World
 
     public void Save() => File.WriteAllText(Path, Json.ToJsonString());
 
+    public int Port(string player) => (int)Json["players"]!.AsArray().First(p => (string)p!["name"]! == player)!["port"]!;
+
     public string UserData(string player) => System.IO.Path.Combine(Dir, player);
 
     /// <summary>A favourites file for the player, made before the host starts; "Zed@Steam" is saved on another layer.</summary>

@@ -16,9 +16,8 @@ public sealed class MessagingRulesTests : IDisposable
     public MessagingRulesTests()
     {
         Frames.Enter(_world, "Alice", "Bob");
-        var ports = _world.Json["players"]!.AsArray().ToDictionary(p => (string)p!["name"]!, p => (int)p!["port"]!);
-        _alicePort = ports["Alice"];
-        _bob = new UdpClient(new IPEndPoint(IPAddress.Loopback, ports["Bob"]));
+        _alicePort = _world.Port("Alice");
+        _bob = new UdpClient(new IPEndPoint(IPAddress.Loopback, _world.Port("Bob")));
         _bob.Client.ReceiveTimeout = 2000;
     }
 

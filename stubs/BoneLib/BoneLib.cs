@@ -10,8 +10,7 @@ namespace BoneLib.BoneMenu
     public class Element
     {
         public string ElementName { get; }
-        public Color ElementColor { get; }
-        public Element(string name, Color color) { ElementName = name; ElementColor = color; }
+        public Element(string name, Color color) { ElementName = name; }
     }
 
     public class FunctionElement : Element

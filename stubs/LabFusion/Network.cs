@@ -282,7 +282,7 @@ namespace LabFusion.Player
 
 namespace Epic.OnlineServices
 {
-    public enum Result { Success, NotFound, InvalidParameters }
+    public enum Result { Success, NotFound }
 
     public sealed class ProductUserId
     {

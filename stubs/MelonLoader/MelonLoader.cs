@@ -2,7 +2,6 @@
 // data folder, and the loader that finds a mod by its MelonInfo attribute as MelonLoader does.
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 
 namespace MelonLoader
@@ -31,7 +30,6 @@ namespace MelonLoader
 
     public abstract class MelonMod
     {
-        public MelonInfoAttribute Info { get; private set; }
         public MelonLogger.Instance LoggerInstance { get; private set; }
 
         public virtual void OnInitializeMelon() { }
@@ -46,7 +44,6 @@ namespace MelonLoader
             if (!typeof(MelonMod).IsAssignableFrom(info.SystemType))
                 throw new InvalidOperationException(info.SystemType + " is not a MelonMod.");
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            mod.Info = info;
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             MelonLogger.DefaultName = info.Name;
             return mod;

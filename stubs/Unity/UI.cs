@@ -25,8 +25,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Shader shader { get; }
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { name = shader.name; }
     }
 
     public class LineRenderer : Behaviour
@@ -49,12 +48,10 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
             SpriteMeshType meshType, Vector4 border)
-            => new Sprite { texture = texture, rect = rect, border = border };
+            => new Sprite { texture = texture };
     }
 
     public class Font : Object
