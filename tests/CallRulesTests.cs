@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using FavoritesMod;
 using LabFusion.Network;
 using LabFusion.Network.Serialization;
@@ -7,54 +5,26 @@ using UnityEngine;
 
 namespace FusionFavorites.Tests;
 
-/// <summary>Alice runs in this process; the test plays Bob (and a stranger) with a socket of its own.</summary>
-public sealed class CallRulesTests : IDisposable
+public sealed class CallRulesTests : AliceWithTestBob
 {
-    readonly World _world = new();
-    readonly UdpClient _bob;
-    readonly int _alicePort;
-
-    public CallRulesTests()
-    {
-        Frames.Enter(_world, "Alice", "Bob");
-        _alicePort = _world.Port("Alice");
-        _bob = new UdpClient(new IPEndPoint(IPAddress.Loopback, _world.Port("Bob")));
-    }
-
-    public void Dispose()
+    public override void Dispose()
     {
         CallSystem.HangUp();
-        _bob.Dispose();
+        base.Dispose();
     }
 
     static FavoritePlayer Bob => FavoritesStore.Favorites.Single();
 
     void Send(byte kind, string callId, Action<NetWriter> extra = null, string from = "bob-id", bool pump = true)
-    {
-        using var writer = NetWriter.Create();
-        writer.Write(kind); writer.Write("alice-id"); writer.Write(from); writer.Write("Bob"); writer.Write(callId);
-        extra?.Invoke(writer);
-        using var message = NetMessage.ModuleCreate<MessengerMessageHandler>(writer, new MessageRoute(RelayType.ToTarget, NetworkChannel.Reliable));
-        _bob.Send(message.ToArray(), message.ToArray().Length, new IPEndPoint(IPAddress.Loopback, _alicePort));
-        if (pump) Frames.Run(0.1f);
-    }
+        => ToAlice(kind, "alice-id", from, w => { w.Write(callId); extra?.Invoke(w); }, pump);
 
-    /// <summary>Kind, call id and payload length of each packet Alice sent Bob.</summary>
-    List<(byte kind, string callId, int size)> FromAlice()
+    /// <summary>Kind, call id and size of each packet Alice sent Bob.</summary>
+    List<(byte kind, string callId, int size)> Calls() => FromAlice().Select(p =>
     {
-        var got = new List<(byte, string, int)>();
-        while (_bob.Available > 0)
-        {
-            IPEndPoint from = null;
-            var bytes = _bob.Receive(ref from);
-            using var reader = new BinaryReader(new MemoryStream(bytes));
-            reader.ReadString();
-            var kind = reader.ReadByte();
-            reader.ReadString(); reader.ReadString(); reader.ReadString();
-            got.Add((kind, reader.ReadString(), bytes.Length));
-        }
-        return got;
-    }
+        var kind = p.reader.ReadByte();
+        p.reader.ReadString(); p.reader.ReadString(); p.reader.ReadString();
+        return (kind, p.reader.ReadString(), p.size);
+    }).ToList();
 
     string CallAlice()
     {
@@ -67,7 +37,7 @@ public sealed class CallRulesTests : IDisposable
     public void UnansweredCallsEndAfterThirtyFiveSecondsOnBothSides()
     {
         CallSystem.StartCall(Bob);
-        Assert.Equal(3, Assert.Single(FromAlice()).kind);
+        Assert.Equal(3, Assert.Single(Calls()).kind);
         Assert.DoesNotContain("No answer", Frames.Run(0.2f, jump: 34.5f));
         Assert.Contains("No answer from Bob", Frames.Run(0.2f, jump: 1f));
         Assert.False(CallSystem.InCall);
@@ -92,7 +62,7 @@ public sealed class CallRulesTests : IDisposable
         Assert.False(CallSystem.InCall);
 
         CallSystem.StartCall(Bob);
-        var call = Assert.Single(FromAlice()).callId;
+        var call = Assert.Single(Calls()).callId;
         Send(4, "another call");
         Send(4, call, from: "cara-id");
         Assert.False(CallSystem.Active);
@@ -104,16 +74,16 @@ public sealed class CallRulesTests : IDisposable
     public void VoiceGoesInTwentyMillisecondFramesAndQueuesAtMostTwoSeconds()
     {
         CallSystem.StartCall(Bob);
-        var call = FromAlice().Single().callId;
+        var call = Calls().Single().callId;
         Send(4, call);
-        FromAlice();
+        Calls();
         Frames.Run(1f);
-        var voice = FromAlice().Where(p => p.kind == 7).ToList();
+        var voice = Calls().Where(p => p.kind == 7).ToList();
         Assert.InRange(voice.Count, 49, 51);
         var headerSize = voice[0].size - 640 - 8;
         Assert.All(voice, p => Assert.Equal(headerSize + 640 + 8, p.size));
 
-        var heard = Path.Combine(_world.Dir, "heard.wav");
+        var heard = Path.Combine(World.Dir, "heard.wav");
         AudioSource.RecordSpeakers(heard);
         void Voice(int bytes) => Send(7, call, w => { w.Write(1); w.Write(Enumerable.Repeat((byte)0x40, bytes).ToArray()); }, pump: false);
         Voice(1202);
@@ -149,7 +119,7 @@ public sealed class CallRulesTests : IDisposable
     public void CallEndsWhenTheEosLayerGoes()
     {
         CallSystem.StartCall(Bob);
-        Send(4, FromAlice().Single().callId);
+        Send(4, Calls().Single().callId);
         Assert.True(CallSystem.Active);
         var eos = NetworkLayerManager.Layer;
         NetworkLayerManager.Layer = new NetworkLayer("Steam");

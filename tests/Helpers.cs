@@ -22,7 +22,7 @@ static class Setup
 }
 
 /// <summary>A world file and user data folders in a fresh temporary folder.</summary>
-sealed class World
+public sealed class World
 {
     static int _nextPort = 47400 + Environment.ProcessId % 400 * 20;
     public readonly string Dir = Directory.CreateTempSubdirectory("ff-").FullName;
@@ -79,7 +79,7 @@ sealed class World
     public string Run(string player, string script) => Start(player).Send(script).Output();
 }
 
-sealed class HostProcess
+public sealed class HostProcess
 {
     readonly Process _process;
     readonly StringBuilder _output = new();
@@ -200,5 +200,48 @@ static class Frames
                 BoneLib.Player.RightController.Release();
             }
         });
+    }
+}
+
+/// <summary>Alice runs in this process; the test plays Bob on his port with a socket of its own.</summary>
+public abstract class AliceWithTestBob : IDisposable
+{
+    protected readonly World World = new();
+    readonly System.Net.Sockets.UdpClient _bob;
+
+    protected AliceWithTestBob()
+    {
+        Frames.Enter(World, "Alice", "Bob");
+        _bob = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, World.Port("Bob")));
+    }
+
+    public virtual void Dispose() => _bob.Dispose();
+
+    /// <summary>Sends Alice a messenger packet (kind, recipient, sender, "Bob", then the rest) and runs a frame.</summary>
+    protected string ToAlice(byte kind, string to, string from, Action<LabFusion.Network.Serialization.NetWriter> rest, bool pump = true)
+    {
+        using var writer = LabFusion.Network.Serialization.NetWriter.Create();
+        writer.Write(kind); writer.Write(to); writer.Write(from); writer.Write("Bob");
+        rest(writer);
+        using var message = LabFusion.Network.NetMessage.ModuleCreate<FavoritesMod.MessengerMessageHandler>(writer,
+            new LabFusion.Network.MessageRoute(LabFusion.Network.RelayType.ToTarget, LabFusion.Network.NetworkChannel.Reliable));
+        var bytes = message.ToArray();
+        _bob.Send(bytes, bytes.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, World.Port("Alice")));
+        return pump ? Frames.Run(0.2f) : "";
+    }
+
+    /// <summary>The packets Alice sent Bob, each read up to its kind byte, with its size.</summary>
+    protected List<(BinaryReader reader, int size)> FromAlice()
+    {
+        var got = new List<(BinaryReader, int)>();
+        while (_bob.Available > 0)
+        {
+            System.Net.IPEndPoint from = null;
+            var bytes = _bob.Receive(ref from);
+            var reader = new BinaryReader(new MemoryStream(bytes));
+            reader.ReadString();
+            got.Add((reader, bytes.Length));
+        }
+        return got;
     }
 }

@@ -1,53 +1,15 @@
-using System.Net;
-using System.Net.Sockets;
 using FavoritesMod;
-using LabFusion.Network;
-using LabFusion.Network.Serialization;
 
 namespace FusionFavorites.Tests;
 
-/// <summary>Alice runs in this process; the test plays Bob on his port with a socket of its own.</summary>
-public sealed class MessagingRulesTests : IDisposable
+public sealed class MessagingRulesTests : AliceWithTestBob
 {
-    readonly World _world = new();
-    readonly UdpClient _bob;
-    readonly int _alicePort;
-
-    public MessagingRulesTests()
-    {
-        Frames.Enter(_world, "Alice", "Bob");
-        _alicePort = _world.Port("Alice");
-        _bob = new UdpClient(new IPEndPoint(IPAddress.Loopback, _world.Port("Bob")));
-        _bob.Client.ReceiveTimeout = 2000;
-    }
-
-    public void Dispose() => _bob.Dispose();
-
     string FromBob(byte kind, string to, string id, string text, string lobby = null)
-    {
-        using var writer = NetWriter.Create();
-        writer.Write(kind); writer.Write(to); writer.Write("bob-id"); writer.Write("Bob");
-        writer.Write(id);
-        if (lobby == null) writer.Write(text); else writer.Write(lobby);
-        using var message = NetMessage.ModuleCreate<MessengerMessageHandler>(writer, new MessageRoute(RelayType.ToTarget, NetworkChannel.Reliable));
-        _bob.Send(message.ToArray(), message.ToArray().Length, new IPEndPoint(IPAddress.Loopback, _alicePort));
-        return Frames.Run(0.2f);
-    }
+        => ToAlice(kind, to, "bob-id", w => { w.Write(id); w.Write(lobby ?? text); });
 
     /// <summary>Datagrams Alice sent to Bob: kind, recipient, sender, name, id, text of each.</summary>
-    List<string[]> ToBob()
-    {
-        var got = new List<string[]>();
-        while (_bob.Available > 0)
-        {
-            IPEndPoint from = null;
-            var bytes = _bob.Receive(ref from);
-            using var reader = new BinaryReader(new MemoryStream(bytes));
-            reader.ReadString();
-            got.Add(new[] { reader.ReadByte().ToString(), reader.ReadString(), reader.ReadString(), reader.ReadString(), reader.ReadString(), reader.ReadString() });
-        }
-        return got;
-    }
+    List<string[]> ToBob() => FromAlice().Select(p => new[] { p.reader.ReadByte().ToString(), p.reader.ReadString(),
+        p.reader.ReadString(), p.reader.ReadString(), p.reader.ReadString(), p.reader.ReadString() }).ToList();
 
     static FavoritePlayer Bob => FavoritesStore.Favorites.Single();
 
