@@ -109,7 +109,7 @@ public class CallTests
         bob.Send("wait 0.6; click 2; wait 0.2; click 2");
         alice.WaitFor("Connected to Bob.");
         // No camera yet, then one plugged in.
-        alice.Send($"click 2; wait 0.6; click 3; wait 0.3; camera {world.Dir}/face.png; click 3; wait 0.6; panel");
+        alice.Send($"wait 0.6; click 2; wait 0.6; click 3; wait 0.3; camera {world.Dir}/face.png; click 3; wait 0.6; panel");
         alice.WaitFor("Camera: on (tap to stop)");
         Assert.Contains("No camera is available to BONELAB on this device.", alice.Text);
         bob.Send($"wait 2; panel; video {world.Dir}/got.png");
