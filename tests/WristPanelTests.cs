@@ -49,7 +49,7 @@ public class WristPanelTests
     public void PanelPrintsTheHomeRowsAsDrawn()
     {
         var output = Lobbies().Run("Alice", "gesture hold; wait 1; panel");
-        Assert.Contains(Home, output);
+        Assert.True(output.Contains(Home), output);
     }
 
     [Fact]

@@ -189,7 +189,10 @@ static class Program
         var spot = wrist.transform.position - Vector3.forward * 0.1f;
         if (kind == "hold")
         {
+            // Settled from the second frame on, then held still for a second and a bit.
             pointing.MoveTo(spot);
+            yield return true;
+            yield return true;
             foreach (var frame in Frames(1.2f)) yield return frame;
         }
         else if (kind == "tap")
@@ -207,9 +210,12 @@ static class Program
         Say("gesture " + kind + " done");
     }
 
+    /// <summary>At least two frames, and at least that long.</summary>
     static IEnumerable<bool> Frames(float seconds)
     {
         var until = Time.unscaledTime + seconds;
+        yield return true;
+        yield return true;
         while (Time.unscaledTime < until) yield return true;
     }
 
