@@ -22,7 +22,7 @@ public class WristPanelRulesTests
         var target = Root.TransformPoint(new Vector3(x, y, 0f));
         Player.LeftHand.MoveTo(target - Vector3.forward * (0.23f + settings.PointerNudgeAhead) - Vector3.up * settings.PointerNudgeUp);
         var output = Frames.Run(0.2f);
-        Player.LeftController.Press(true);
+        Player.LeftController.Press();
         output += Frames.Run(0.1f);
         Player.RestHands();
         return output + Frames.Run(0.2f);

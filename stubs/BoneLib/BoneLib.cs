@@ -149,7 +149,7 @@ namespace Il2CppSLZ.Marrow
     public class BaseController
     {
         readonly string _side;
-        bool _triggerDown, _aDown;
+        bool _triggerDown;
 
         public BaseController(string side) { _side = side; }
 
@@ -159,10 +159,11 @@ namespace Il2CppSLZ.Marrow
         }
 
         public bool GetPrimaryInteractionButtonDown() => _triggerDown;
-        public bool GetAButtonDown() => _aDown;
+        /// <summary>The host presses only the trigger.</summary>
+        public bool GetAButtonDown() => false;
 
-        /// <summary>The player pulls the trigger (or presses A) for the coming frame.</summary>
-        public void Press(bool trigger) { if (trigger) _triggerDown = true; else _aDown = true; }
-        public void Release() { _triggerDown = false; _aDown = false; }
+        /// <summary>The player pulls the trigger for the coming frame.</summary>
+        public void Press() => _triggerDown = true;
+        public void Release() => _triggerDown = false;
     }
 }

@@ -255,7 +255,7 @@ static class Program
         pointing.MoveTo(centre - ahead * (0.15f + 0.08f + Nudge("PointerNudgeAhead", 0f)) - up * Nudge("PointerNudgeUp", 0.02f));
         yield return true;
         yield return true;
-        (pointing == Player.LeftHand ? Player.LeftController : Player.RightController).Press(true);
+        (pointing == Player.LeftHand ? Player.LeftController : Player.RightController).Press();
         Say("clicked " + target);
         yield return true;
         Player.RestHands();

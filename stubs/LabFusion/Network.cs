@@ -19,11 +19,10 @@ namespace LabFusion.Network
     public enum NetworkChannel { Reliable, Unreliable }
     public enum RelayType { None, ToServer, ToClients, ToTarget }
 
+    /// <summary>How Fusion would relay a message; the stand-in sends every packet straight to its target.</summary>
     public readonly struct MessageRoute
     {
-        public RelayType Type { get; }
-        public NetworkChannel Channel { get; }
-        public MessageRoute(RelayType type, NetworkChannel channel) { Type = type; Channel = channel; }
+        public MessageRoute(RelayType type, NetworkChannel channel) { }
     }
 
     public interface INetworkLobby { }

@@ -8,7 +8,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         protected readonly T[] Items;
         public Il2CppArrayBase(long length) { Items = new T[length]; }
-        public Il2CppArrayBase(T[] items) { Items = items; }
         public int Length => Items.Length;
         public T this[int index] { get => Items[index]; set => Items[index] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
@@ -18,12 +17,10 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
         public Il2CppStructArray(long length) : base(length) { }
-        public Il2CppStructArray(T[] items) : base(items) { }
     }
 
     public class Il2CppStringArray : Il2CppArrayBase<string>
     {
         public Il2CppStringArray(long length) : base(length) { }
-        public Il2CppStringArray(string[] items) : base(items) { }
     }
 }

@@ -47,11 +47,9 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
             SpriteMeshType meshType, Vector4 border)
-            => new Sprite { texture = texture };
+            => new Sprite { name = texture.name };
     }
 
     public class Font : Object
