@@ -83,7 +83,7 @@ public static class CallSystem
     private static object? _camera;
     private static Texture2D? _cameraEncode;
     private static Texture2D? _remoteVideo;
-    private static Color32[]? _cameraSourcePixels;
+    private static Il2CppStructArray<Color32>? _cameraSourcePixels;
     private static Color32[]? _cameraScaledPixels;
     /// <summary>
     /// Decoded remote voice samples at VoiceRate. Receive fills the queue and ReadSpeakerSamples
@@ -521,7 +521,7 @@ public static class CallSystem
             if (width < 16 || height < 16) return;
             // Pixel buffers are reused across frames and reallocated only when the camera size
             // changes.
-            if (_cameraSourcePixels == null || _cameraSourcePixels.Length != width * height) _cameraSourcePixels = new Color32[width * height];
+            if (_cameraSourcePixels == null || _cameraSourcePixels.Length != width * height) _cameraSourcePixels = new Il2CppStructArray<Color32>(width * height);
             var method = _camera!.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
                 .FirstOrDefault(m => m.Name == "GetPixels32" && m.GetParameters().Length == 1);
             if (method == null) return;

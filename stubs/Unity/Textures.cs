@@ -3,6 +3,7 @@
 // the picture of the camera that the host plugs in. Rows are kept bottom-up, as in Unity.
 using System;
 using System.IO;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using StbImageSharp;
 using StbImageWriteSharp;
 
@@ -132,9 +133,12 @@ namespace UnityEngine
         public void Play() => isPlaying = _picture != null;
         public void Stop() => isPlaying = false;
 
-        public void GetPixels32(Color32[] colors)
+        /// <summary>Takes the engine's array, as the game's WebCamTexture does.</summary>
+        public void GetPixels32(Il2CppStructArray<Color32> colors)
         {
-            if (isPlaying) Array.Copy(_picture.GetPixels32(), colors, Math.Min(colors.Length, width * height));
+            if (!isPlaying) return;
+            var pixels = _picture.GetPixels32();
+            for (int i = 0; i < Math.Min(colors.Length, pixels.Length); i++) colors[i] = pixels[i];
         }
     }
 }
