@@ -81,7 +81,8 @@ public static class FavoritesStore
 
     /// <summary>
     /// A missing file keeps the current list. A null document or an unreadable file leaves an empty
-    /// list, and the latter is logged.
+    /// list, and the latter is logged and copied to FusionFavorites.json.bak before the next Save
+    /// overwrites it.
     /// </summary>
     public static void Load()
     {
@@ -90,7 +91,12 @@ public static class FavoritesStore
             if (!File.Exists(FilePath)) return;
             Favorites = JsonSerializer.Deserialize<List<FavoritePlayer>>(File.ReadAllText(FilePath)) ?? new List<FavoritePlayer>();
         }
-        catch (Exception e) { MelonLoader.MelonLogger.Error("Failed to load favorites: " + e.Message); Favorites = new List<FavoritePlayer>(); }
+        catch (Exception e)
+        {
+            MelonLoader.MelonLogger.Error("Failed to load favorites: " + e.Message);
+            try { File.Copy(FilePath, FilePath + ".bak", true); } catch { }
+            Favorites = new List<FavoritePlayer>();
+        }
     }
 
     public static void Save()

@@ -88,8 +88,9 @@ namespace FavoritesMod
             catch (Exception e)
             {
                 MelonLogger.Error($"Failed to load favorites: {e.Message}");
-                // An unreadable file leaves the list empty, and the next Save overwrites that file
-                // with whatever is in memory.
+                // An unreadable file leaves the list empty. It is copied to .bak first, since the
+                // next Save overwrites that file with whatever is in memory.
+                try { File.Copy(FilePath, FilePath + ".bak", true); } catch { }
                 Favorites = new();
             }
         }

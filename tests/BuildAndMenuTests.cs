@@ -15,6 +15,13 @@ public class BuildAndMenuTests
         Assert.Contains("[Fusion Favorites] Loaded 0 favorite(s).", world.Run("Alice", "quit"));
         world.Favorites("Alice", "Bob", "Cara");
         Assert.Contains("[Fusion Favorites] Loaded 2 favorite(s).", world.Run("Alice", "quit"));
+
+        // An unreadable file is kept as .bak, so the next save doesn't wipe it.
+        var file = world.FileOf("Alice", "FusionFavorites.json");
+        File.WriteAllText(file, "[{\"Name\":\"Bob\"");
+        world.Lobby("hub-1", "cara-id", new[] { "cara-id" });
+        Assert.Contains("Added Cara", world.Run("Alice", "join hub-1; press Fusion Favorites > Refresh lists; press Fusion Favorites > Add from this lobby > Add Cara"));
+        Assert.Equal("[{\"Name\":\"Bob\"", File.ReadAllText(file + ".bak"));
     }
 
     [Fact]
