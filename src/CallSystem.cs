@@ -493,6 +493,7 @@ public static class CallSystem
                 Main.Notify("No camera is available to BONELAB on this device.");
                 return false;
             }
+            StopCamera();
             _camera = Activator.CreateInstance(type);
             WriteCameraMember(_camera, "deviceName", device);
             WriteCameraMember(_camera, "requestedWidth", 320);

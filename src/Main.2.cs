@@ -486,8 +486,9 @@ public class Main : MelonMod
         {
             FavoritesStore.Remove(fav);
             // Dropping the status entry too keeps the online count and ordering from still
-            // counting the removed player.
+            // counting the removed player, and any wait for their lobby ends.
             _status.Remove(fav.PlayerId);
+            CancelWait(fav);
             Notify($"Removed {fav.Name}");
             RefreshPages();
         });

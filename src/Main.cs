@@ -912,9 +912,10 @@ namespace FavoritesMod
             page.CreateFunction("Remove", Color.red, () =>
             {
                 // The status entry is dropped too, so the removed player no longer counts in the
-                // scan's online total.
+                // scan's online total, and any wait for their lobby ends.
                 FavoritesStore.Remove(fav);
                 _status.Remove(fav.PlayerId);
+                CancelWait(fav);
                 Notify("Removed " + fav.Name);
                 RefreshPages();
             });

@@ -402,9 +402,9 @@ namespace FavoritesMod
 
             // Converts the hit into a row slot 40 units tall, starting below the 46-unit header
             // and 6-unit pad. For example, fromTop 100 gives (100 - 46 - 6) / 40 = 1.2, which is
-            // row 1. The cast truncates toward zero, so a hit inside the pad also yields 0. A hit
-            // in the 8 units under the last row yields 8 and misses.
-            int index = (int)((fromTop - HeaderHeight - RowsTopPad) / RowHeight);
+            // row 1. A hit inside the pad floors to -1 and misses. A hit in the 8 units under the
+            // last row yields 8 and misses.
+            int index = (int)Math.Floor((fromTop - HeaderHeight - RowsTopPad) / RowHeight);
             if (index < 0 || index >= _shown.Count) return HoverNone;
             return index;
         }
@@ -705,8 +705,10 @@ namespace FavoritesMod
             rows.Add(new Row("Remove", Danger, () =>
             {
                 FavoritesStore.Remove(fav);
-                // Dropping the status entry updates the online counts before the refresh.
+                // Dropping the status entry and any wait for their lobby updates the online counts
+                // before the refresh.
                 main.Status.Remove(fav.PlayerId);
+                main.CancelWait(fav);
                 main.RefreshPages();
                 Main.Notify("Removed " + fav.Name);
                 // The page being left belonged to the removed favourite.

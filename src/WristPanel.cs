@@ -573,8 +573,9 @@ namespace FavoritesMod
 
             var rowsTopEdge = HeaderHeight + RowsTopPad;
             // Example: y = 135 gives (135 - 52) / 40 = 2.07, which is row 2. Indices past the rows
-            // currently shown match nothing, so empty slots at the bottom are dead.
-            int index = (int)((y - rowsTopEdge) / RowHeight);
+            // currently shown match nothing, so empty slots at the bottom are dead, and so is the
+            // pad above the first row, which floors to -1.
+            int index = (int)Math.Floor((y - rowsTopEdge) / RowHeight);
             if (index < 0 || index >= _shown.Count)
             {
                 return HoverNone;
@@ -1518,12 +1519,13 @@ namespace FavoritesMod
             {
                 rows.Add(new Row("Note: " + fav.Note, Yellow));
             }
-            // Removal also drops the friend's online status and pops back, since this profile page
-            // no longer has a favourite behind it.
+            // Removal also drops the friend's online status and any wait for their lobby, and pops
+            // back, since this profile page no longer has a favourite behind it.
             rows.Add(new Row("Remove", Danger, () =>
             {
                 FavoritesStore.Remove(fav);
                 main.Status.Remove(fav.PlayerId);
+                main.CancelWait(fav);
                 main.RefreshPages();
                 Main.Notify("Removed " + fav.Name);
                 Pop();
@@ -1745,7 +1747,7 @@ namespace FavoritesMod
                 _shown.Add(new Row("v more", canDown ? Accent : Gray, canDown ? () => _scroll += window : (Action?)null));
             }
 
-            SetLabel(_header, _title, Accent);
+            SetLabel(_header, _title, _theme);
             SetLabel(_close, "X", Danger);
 
             // On the Call page during a live call: the friend's video, plus your own preview
