@@ -433,7 +433,7 @@ public static class CallSystem
                 // send then fails.
                 SendPacket(Voice, NetworkChannel.Unreliable, writer =>
                 {
-                    writer.Write(_voiceSequence = _voiceSequence + 1);
+                    writer.Write(++_voiceSequence);
                     writer.Write(pcm);
                 }, out _);
                 _micPosition = (_micPosition + frameSamples) % _micClip.samples;
@@ -527,7 +527,7 @@ public static class CallSystem
                 .FirstOrDefault(m => m.Name == "GetPixels32" && m.GetParameters().Length == 1);
             if (method == null) return;
             method.Invoke(_camera, new object[] { _cameraSourcePixels });
-            if (_cameraScaledPixels == null || _cameraScaledPixels.Length != 160 * 120) _cameraScaledPixels = new Color32[19200];
+            if (_cameraScaledPixels == null || _cameraScaledPixels.Length != 160 * 120) _cameraScaledPixels = new Color32[160 * 120];
             for (var y = 0; y < 120; y++)
             {
                 var sourceY = y * height / 120;
@@ -540,7 +540,7 @@ public static class CallSystem
             if (jpg == null || jpg.Length > 50000) return;
             SendPacket(Video, NetworkChannel.Unreliable, writer =>
             {
-                writer.Write(_videoSequence = _videoSequence + 1);
+                writer.Write(++_videoSequence);
                 writer.Write(160); writer.Write(120); writer.Write(jpg);
             }, out _);
         }
