@@ -549,8 +549,8 @@ namespace FavoritesMod
             var lp = panel.InverseTransformPoint(hitWorld);
 
             // ±170 is half of Width, so the bounds match the backdrop exactly.
-            const float left = -170f;
-            const float right = 170f;
+            const float left = -Width * 0.5f;
+            const float right = Width * 0.5f;
             float top = Height * 0.5f;
             // y is measured downward from the top edge: 0 at the top, 380 at the bottom.
             float y = top - lp.y;
@@ -962,31 +962,30 @@ namespace FavoritesMod
             if (_panelBackground != null)
             {
                 var bg = _panelBackground.color;
-                bg.a = 0.94f * op;
+                bg.a = PanelBg.a * op;
                 _panelBackground.color = bg;
             }
 
             if (_header != null)
             {
                 var bg = _header.Bg.color;
-                bg.a = 0.95f * op;
+                bg.a = RowBg.a * op;
                 _header.Bg.color = bg;
             }
 
             if (_close != null)
             {
                 var bg = _close.Bg.color;
-                bg.a = 0.95f * op;
+                bg.a = CloseBg.a * op;
                 _close.Bg.color = bg;
             }
 
-            // Only views holding a row are touched; the others are inactive. The 0.95 and 0.7
-            // bases match the alphas of RowBg and RowBgInfo.
+            // Only views holding a row are touched; the others are inactive.
             for (int i = 0; i < _views.Count && i < _shown.Count; i++)
             {
                 var bg = _views[i].Bg.color;
                 // Info rows stay fainter than action rows.
-                bg.a = (_shown[i].OnSelect != null ? 0.95f : 0.7f) * op;
+                bg.a = (_shown[i].OnSelect != null ? RowBg.a : RowBgInfo.a) * op;
                 _views[i].Bg.color = bg;
             }
         }
@@ -1308,14 +1307,8 @@ namespace FavoritesMod
             var recipient = _composeFor;
             _messageKeyboard = null;
             _composeFor = null;
-            if (Messenger.Send(recipient, text, out string receipt))
-            {
-                Main.Notify(receipt);
-            }
-            else
-            {
-                Main.Notify(receipt);
-            }
+            Messenger.Send(recipient, text, out string receipt);
+            Main.Notify(receipt);
             _dirty = true;
         }
 
@@ -1975,8 +1968,8 @@ namespace FavoritesMod
                 _line.useWorldSpace = true;
                 _line.startWidth = 0.004f;
                 _line.endWidth = 0.0015f;
-                _line.startColor = new Color(0.37f, 0.82f, 0.91f, 0.9f);
-                _line.endColor = new Color(0.37f, 0.82f, 0.91f, 0.15f);
+                _line.startColor = new Color(Accent.r, Accent.g, Accent.b, 0.9f);
+                _line.endColor = new Color(Accent.r, Accent.g, Accent.b, 0.15f);
                 _line.enabled = false;
             }
             catch (Exception ex)
@@ -1986,7 +1979,7 @@ namespace FavoritesMod
             }
         }
 
-        RowView MakeRow(string name, float x, float y, float width, float height, float fontSize,
+        RowView MakeRow(string name, float x, float y, float width, float height, int fontSize,
             TextAnchor align, float leftInset, float rightInset)
         {
             // Each row is a background image with two children stretched over it: a theme outline
@@ -2024,7 +2017,7 @@ namespace FavoritesMod
             {
                 text.font = _font;
             }
-            text.fontSize = (int)fontSize;
+            text.fontSize = fontSize;
             text.alignment = align;
             text.horizontalOverflow = HorizontalWrapMode.Wrap;
             // Text wraps within the row and is cut off vertically. Best fit shrinks it as far as
@@ -2033,7 +2026,7 @@ namespace FavoritesMod
             // Shrink to fit rather than clip when a row cannot hold its text.
             text.resizeTextForBestFit = true;
             text.resizeTextMinSize = 10;
-            text.resizeTextMaxSize = (int)fontSize;
+            text.resizeTextMaxSize = fontSize;
             text.raycastTarget = false;
             text.color = Plain;
 
