@@ -111,14 +111,14 @@ namespace FavoritesMod
 
         /// <summary>
         /// _lastTap starts at -10 so that no first tap falls inside the 0.8 s double-tap window.
-        /// _prevLeftPos and _hasPrevLeft hold the pointing hand's last position for the speed
+        /// _prevHandPos and _hasPrevHand hold the pointing hand's last position for the speed
         /// estimate, and _holdStart is -1 while no hold is running.
         /// </summary>
         float _lastTap = -10f;
         bool _tapNear;
         float _tapCooldownUntil;
-        Vector3 _prevLeftPos;
-        bool _hasPrevLeft;
+        Vector3 _prevHandPos;
+        bool _hasPrevHand;
         float _holdStart = -1f;
 
         /// <summary>
@@ -452,18 +452,18 @@ namespace FavoritesMod
                     // The rig's pose is in palm space: the world start is the palm position plus
                     // the offset rotated by the palm, and the direction is forward turned by the
                     // palm rotation and then the pointer rotation.
-                    var simple = rightHand ? rig.rPointerInPalmOffset : rig.lPointerInPalmOffset;
-                    var start = parent.position + (parent.rotation * simple.position);
-                    var dir2 = (parent.rotation * simple.rotation) * Vector3.forward;
-                    if (dir2.sqrMagnitude > 1e-6f)
+                    var pointerOffset = rightHand ? rig.rPointerInPalmOffset : rig.lPointerInPalmOffset;
+                    var start = parent.position + (parent.rotation * pointerOffset.position);
+                    var pointerDir = (parent.rotation * pointerOffset.rotation) * Vector3.forward;
+                    if (pointerDir.sqrMagnitude > 1e-6f)
                     {
-                        dir2.Normalize();
+                        pointerDir.Normalize();
                         // Sanity checks against stale/odd data: the pointer should leave FROM the
                         // hand, roughly along the forearm, and stay near it.
-                        if (Vector3.Dot(dir2, forearm) > 0.3f && (start - handPos).sqrMagnitude < 0.16f)
+                        if (Vector3.Dot(pointerDir, forearm) > 0.3f && (start - handPos).sqrMagnitude < 0.16f)
                         {
                             origin = start;
-                            dir = dir2;
+                            dir = pointerDir;
                             usedGamePointer = true;
                         }
                     }
@@ -773,11 +773,11 @@ namespace FavoritesMod
 
         void ResetGesture()
         {
-            // Clearing _hasPrevLeft stops the next speed reading from spanning a gap in tracking,
+            // Clearing _hasPrevHand stops the next speed reading from spanning a gap in tracking,
             // which would give a false, huge or tiny speed.
             _tapNear = false;
             _holdStart = -1f;
-            _hasPrevLeft = false;
+            _hasPrevHand = false;
         }
 
         /// <summary>
@@ -796,12 +796,12 @@ namespace FavoritesMod
                 return;
             }
 
-            // "hand" is the pointing hand, "pointer" the wrist the panel belongs to. The touch
+            // "hand" is the pointing hand, "wrist" the hand the panel belongs to. The touch
             // spot sits 10cm back from that hand along its forearm.
             var hand = Settings.LeftWrist ? Player.RightHand : Player.LeftHand;
-            var pointer = Settings.LeftWrist ? Player.LeftHand : Player.RightHand;
+            var wrist = Settings.LeftWrist ? Player.LeftHand : Player.RightHand;
             var head = Player.Head;
-            if (hand == null || pointer == null || head == null)
+            if (hand == null || wrist == null || head == null)
             {
                 ResetGesture();
                 return;
@@ -814,26 +814,26 @@ namespace FavoritesMod
             // in 0.0111 s is 0.36 m/s, under the 0.5 m/s hold limit.
             var handPos = hand.transform.position;
             float speed = 0f;
-            if (_hasPrevLeft && dt > 0.00001f)
+            if (_hasPrevHand && dt > 0.00001f)
             {
-                speed = (handPos - _prevLeftPos).magnitude / dt;
+                speed = (handPos - _prevHandPos).magnitude / dt;
             }
-            _prevLeftPos = handPos;
-            _hasPrevLeft = true;
+            _prevHandPos = handPos;
+            _hasPrevHand = true;
 
-            var gesturePos = pointer.transform.position - ForearmDirection(pointer, head) * 0.1f;
+            var gesturePos = wrist.transform.position - ForearmDirection(wrist, head) * 0.1f;
             // TapRadius is the radius, in metres, of the sphere around the touch spot.
             bool near = Vector3.Distance(handPos, gesturePos) < Settings.TapRadius;
-            bool pointerEmpty;
+            bool handsEmpty;
             try
             {
                 // Both hands must be empty; if either lookup throws, the gesture is treated as
                 // blocked.
-                pointerEmpty = Player.GetObjectInHand(hand) == null && Player.GetObjectInHand(pointer) == null;
+                handsEmpty = Player.GetObjectInHand(hand) == null && Player.GetObjectInHand(wrist) == null;
             }
             catch
             {
-                pointerEmpty = false;
+                handsEmpty = false;
             }
 
             // During the 1.5 s after an open, _tapNear is still tracked, so a hand left resting in
@@ -848,7 +848,7 @@ namespace FavoritesMod
 
             if (Settings.OpenGesture == GestureHold)
             {
-                if (near && pointerEmpty && speed < HoldMaxSpeed)
+                if (near && handsEmpty && speed < HoldMaxSpeed)
                 {
                     // The first qualifying frame stamps the start, and the panel opens once a full
                     // second has passed. Any frame that is out of the zone, holding something or
@@ -882,7 +882,7 @@ namespace FavoritesMod
                 return;
             }
 
-            if (!pointerEmpty)
+            if (!handsEmpty)
             {
                 // Holding something: the wrist is busy, not the gesture.
                 _lastTap = -10f;
