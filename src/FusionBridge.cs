@@ -301,7 +301,7 @@ namespace FavoritesMod
         }
 
         // Sends a packet straight to another player through the EOS layer's P2P sender, reached by reflection.
-        public static bool SendEosPeerPacket(string remotePlatformId, LabFusion.Network.NetMessage packet, NetworkChannel channel, out string error)
+        public static bool SendEosPeerPacket(string remotePlatformId, NetMessage packet, NetworkChannel channel, out string error)
         {
             // Preset so every early return for a missing layer or sender reports it; later
             // branches overwrite it. On success it holds an informational message rather than an
@@ -344,7 +344,7 @@ namespace FavoritesMod
                     .FirstOrDefault(m => m.Name == "Send"
                         && m.GetParameters().Length == 4
                         && m.GetParameters()[0].ParameterType == productUserIdType
-                        && m.GetParameters()[1].ParameterType == typeof(LabFusion.Network.NetMessage));
+                        && m.GetParameters()[1].ParameterType == typeof(NetMessage));
                 if (send == null)
                 {
                     error = "Fusion's EOS P2P sender isn't available.";

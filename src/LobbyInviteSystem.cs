@@ -101,7 +101,7 @@ public static class LobbyInviteSystem
             using var writer = NetWriter.Create();
             writer.Write(kind); writer.Write(targetId);
             writer.Write(PlayerIDManager.LocalPlatformID ?? "");
-            writer.Write(LabFusion.Player.LocalPlayer.Username ?? "Player");
+            writer.Write(LocalPlayer.Username ?? "Player");
             writer.Write(lobbyCode ?? "");
             using var message = NetMessage.ModuleCreate<MessengerMessageHandler>(writer,
                 new MessageRoute(RelayType.ToTarget, NetworkChannel.Reliable));

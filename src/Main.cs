@@ -134,10 +134,9 @@ namespace FavoritesMod
             try
             {
                 // Register Messenger's netcode handler.
-                LabFusion.SDK.Modules.ModuleMessageManager.LoadHandlers(
-                    System.Reflection.Assembly.GetExecutingAssembly());
+                ModuleMessageManager.LoadHandlers(Assembly.GetExecutingAssembly());
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 LoggerInstance.Warning("Messenger network handler unavailable: " + e.Message);
             }
@@ -145,7 +144,7 @@ namespace FavoritesMod
             {
                 MessengerStore.Load();
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 LoggerInstance.Warning("Messenger history unavailable: " + e.Message);
             }
@@ -166,7 +165,7 @@ namespace FavoritesMod
         /// example, a scan started at 100 s is stale from 160 s on.
         /// </summary>
         internal bool ScanIsStale => Time.unscaledTime - _lastScanTime > MinScanAge;
-        internal System.Collections.Generic.IReadOnlyList<WaitEntry> WaitEntries => _waitlist;
+        internal IReadOnlyList<WaitEntry> WaitEntries => _waitlist;
         /// <summary>
         /// Flips the flag, saves it at once and rebuilds the pages so the star and the button label
         /// match.

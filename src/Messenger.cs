@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -178,7 +177,7 @@ public static class Messenger
             writer.Write((byte)1);
             writer.Write(pending.RecipientId);
             writer.Write(PlayerIDManager.LocalPlatformID ?? "");
-            writer.Write(LabFusion.Player.LocalPlayer.Username ?? "Player");
+            writer.Write(LocalPlayer.Username ?? "Player");
             writer.Write(pending.Id);
             writer.Write(pending.Text);
             using var message = NetMessage.ModuleCreate<MessengerMessageHandler>(writer,
@@ -200,7 +199,7 @@ public static class Messenger
             writer.Write((byte)2);
             writer.Write(recipientId);
             writer.Write(PlayerIDManager.LocalPlatformID ?? "");
-            writer.Write(LabFusion.Player.LocalPlayer.Username ?? "Player");
+            writer.Write(LocalPlayer.Username ?? "Player");
             writer.Write(messageId);
             writer.Write("");
             using var message = NetMessage.ModuleCreate<MessengerMessageHandler>(writer,

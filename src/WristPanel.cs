@@ -94,8 +94,8 @@ namespace FavoritesMod
         GameObject _laserGo;
         LineRenderer _line;
         Image _cursor;
-        UnityEngine.UI.RawImage _callVideo;
-        UnityEngine.UI.RawImage _localCallVideo;
+        RawImage _callVideo;
+        RawImage _localCallVideo;
         RectTransform _cursorRt;
         bool _pointerSourceLogged;
         /// <summary>
@@ -1356,7 +1356,7 @@ namespace FavoritesMod
             string code = FusionBridge.GetLobbyCode();
             bool haveCode = !string.IsNullOrWhiteSpace(code);
             // The copy row is left out on Android and when there is no code.
-            bool canCopy = haveCode && UnityEngine.Application.platform != RuntimePlatform.Android;
+            bool canCopy = haveCode && Application.platform != RuntimePlatform.Android;
             var rows = new List<Row>
             {
                 new Row(haveCode ? "Your code: " + code : "No code yet: join or host a lobby", haveCode ? _theme : Gray)
@@ -1876,7 +1876,7 @@ namespace FavoritesMod
             var canvas = _root.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.WorldSpace;
             // Lower dynamic pixel density on Android (standalone headsets), 4 everywhere else.
-            _root.AddComponent<CanvasScaler>().dynamicPixelsPerUnit = UnityEngine.Application.platform == RuntimePlatform.Android ? 2 : 4;
+            _root.AddComponent<CanvasScaler>().dynamicPixelsPerUnit = Application.platform == RuntimePlatform.Android ? 2 : 4;
             _root.transform.localScale = Vector3.one * (BaseScale * Settings.Scale);
 
             // Backdrop and outline fill the whole root; being created first, they draw beneath
@@ -1920,7 +1920,7 @@ namespace FavoritesMod
             // The local preview lies inside its upper-right corner and, being added later, draws
             // on top of it.
             videoRt.anchoredPosition = new Vector2(85f, -110.2f);
-            _callVideo = videoGo.AddComponent<UnityEngine.UI.RawImage>();
+            _callVideo = videoGo.AddComponent<RawImage>();
             _callVideo.color = Color.white;
             _callVideo.raycastTarget = false;
             videoGo.SetActive(false);
@@ -1931,7 +1931,7 @@ namespace FavoritesMod
             selfRt.SetParent(_root.transform, false);
             selfRt.sizeDelta = new Vector2(56f, 42f);
             selfRt.anchoredPosition = new Vector2(136f, -95f);
-            _localCallVideo = selfGo.AddComponent<UnityEngine.UI.RawImage>();
+            _localCallVideo = selfGo.AddComponent<RawImage>();
             _localCallVideo.raycastTarget = false;
             selfGo.SetActive(false);
 
